@@ -63,6 +63,7 @@ namespace LASWebServer
 
         void notifyIcon_DoubleClick(object sender, EventArgs e)
         {
+            openConsole_Click(sender, e);
         }
 
         /// <summary>

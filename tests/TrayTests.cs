@@ -115,7 +115,7 @@ namespace LASWebServer.Tests
             Menu(StartOrStop);
             Answer("Return");
             Thread.Sleep(1000);
-            Assert.AreEqual("", Xdo("search --name \"" + Box + "\""));
+            Assert.AreEqual("", Find(Box));
         }
 
         [Test]
@@ -126,7 +126,7 @@ namespace LASWebServer.Tests
             WaitWindow(Dialog);
             Menu(StartOrStop);
             Thread.Sleep(1000);
-            Assert.AreEqual("", Xdo("search --name \"" + Box + "\""));
+            Assert.AreEqual("", Find(Box));
             Assert.IsTrue(Running());
         }
 
@@ -138,7 +138,7 @@ namespace LASWebServer.Tests
             Menu(PortSettings);
             EnterPort("type " + newPort);
             Answer("Return");
-            Assert.IsTrue(Until(() => Xdo("search --name \"" + Dialog + "\"") == ""));
+            Assert.IsTrue(Until(() => Find(Dialog) == ""));
             Assert.AreEqual("Listen " + newPort + "\nServerName localhost\n", File.ReadAllText(Conf));
             Assert.IsTrue(Answers(newPort));
             Assert.IsFalse(Answers(port));
@@ -232,14 +232,19 @@ namespace LASWebServer.Tests
         void Answer(string keys)
         {
             Xdo("windowfocus " + WaitWindow(Box) + " key " + keys);
-            Assert.IsTrue(Until(() => Xdo("search --name \"" + Box + "\"") == ""));
+            Assert.IsTrue(Until(() => Find(Box) == ""));
         }
 
         string WaitWindow(string name)
         {
             string found = "";
-            Assert.IsTrue(Until(() => (found = Xdo("search --name \"" + name + "\"")) != ""), name);
+            Assert.IsTrue(Until(() => (found = Find(name)) != ""), name);
             return found.Split('\n')[0];
+        }
+
+        static string Find(string name)
+        {
+            return Xdo("search --onlyvisible --name \"" + name + "\"");
         }
 
         static bool Until(Func<bool> condition)

@@ -14,6 +14,7 @@ namespace LASWebServer
     {
         Thread workerThread;
         System.Timers.Timer tmr;
+        bool restartFailed;
 
         /// <summary>
         /// Fills the text box with the current port; a missing file or a missing Listen line leaves
@@ -130,8 +131,15 @@ namespace LASWebServer
 
                     string text = File.ReadAllText(cnfPath);
                     // Every occurrence of the old Listen line in the file is replaced, not just
-                    // the first one.
-                    text = text.Replace(currPort, newPort);
+                    // the first one; a file without one gets the new line at its top.
+                    if (currPort == "")
+                    {
+                        text = newPort + Environment.NewLine + text;
+                    }
+                    else
+                    {
+                        text = text.Replace(currPort, newPort);
+                    }
                     File.WriteAllText(cnfPath, text);
                 }
                 else
@@ -143,6 +151,7 @@ namespace LASWebServer
             catch (Exception e2)
             {
                 MessageBox.Show(e2.Message);
+                return;
             }
 
             // The controls are locked while the restart runs; the timer handler unlocks them.
@@ -153,14 +162,16 @@ namespace LASWebServer
 
             try
             {
+                restartFailed = false;
                 workerThread = new Thread(RestartService);
                 workerThread.Start();
 
                 while (!workerThread.IsAlive) ;
 
-                // A System.Timers.Timer fires on a thread-pool thread, so the handler below
-                // touches the controls off the UI thread.
+                // The timer raises Elapsed through the form, so the handler below runs on the UI
+                // thread.
                 tmr = new System.Timers.Timer();
+                tmr.SynchronizingObject = this;
                 tmr.Interval = 500; // 1000 = 1 sec
                 tmr.Elapsed += tmr_Elapsed;
                 tmr.Start();
@@ -172,8 +183,8 @@ namespace LASWebServer
         }
 
         /// <summary>
-        /// A stopped service is started; a running one is stopped and started so it reads the new
-        /// port. Each wait may take up to 60 seconds.
+        /// A stopped service is started, one still stopping once it has stopped; a running one is
+        /// stopped and started so it reads the new port. Each wait may take up to 60 seconds.
         /// </summary>
         private void RestartService()
         {
@@ -185,6 +196,7 @@ namespace LASWebServer
                 {
                     if (s.Status.Equals(ServiceControllerStatus.Stopped) || s.Status.Equals(ServiceControllerStatus.StopPending))
                     {
+                        s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                         s.Start();
                         s.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
@@ -200,6 +212,7 @@ namespace LASWebServer
             }
             catch (Exception e2)
             {
+                restartFailed = true;
                 MessageBox.Show(e2.Message);
             }
         }
@@ -207,7 +220,7 @@ namespace LASWebServer
         void tmr_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Runs every 500 ms until the restart thread has ended, then restores the form and
-            // closes it.
+            // closes it; success is reported only when the restart did not fail.
             if (!workerThread.IsAlive)
             {
                 try
@@ -225,7 +238,10 @@ namespace LASWebServer
                 button1.Visible = true;
                 button2.Visible = true;
 
-                MessageBox.Show("Port settings updated successfully.", "BriveRel Suite");
+                if (!restartFailed)
+                {
+                    MessageBox.Show("Port settings updated successfully.", "BriveRel Suite");
+                }
 
                 try
                 {

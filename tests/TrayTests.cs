@@ -163,6 +163,32 @@ namespace LASWebServer.Tests
         }
 
         [Test]
+        public void PortSettingsThatCannotWriteHttpdConfSaysSoAndRestartsNothing()
+        {
+            // httpd.conf belongs to root, so nobody may read it but not write it.
+            Launch("0", true);
+            Menu(PortSettings);
+            EnterPort("type " + FreePort());
+            AnswerUntitled();
+            Thread.Sleep(5000);
+            Assert.AreEqual("", Find(Box));
+            Assert.AreNotEqual("", Find(Dialog));
+        }
+
+        [Test]
+        public void PortSettingsThatCannotRestartTheServiceDoesNotSayItWasUpdated()
+        {
+            // apache refuses a directive that it does not know, so the service does not start.
+            File.AppendAllText(Conf, "Unknown directive\n");
+            Launch("0");
+            Menu(PortSettings);
+            EnterPort("type " + FreePort());
+            AnswerUntitled();
+            Assert.IsTrue(Until(() => Find(Dialog) == ""));
+            Assert.AreEqual("", Find(Box));
+        }
+
+        [Test]
         public void ExitWithNoKeepsTheTrayAndWithYesStopsTheServiceAndEnds()
         {
             Launch("0");
@@ -175,9 +201,15 @@ namespace LASWebServer.Tests
             Assert.IsFalse(Running() || Answers(port));
         }
 
-        void Launch(string args)
+        /// <summary>
+        /// Starts the copy; setpriv without options only runs mono, with them it runs it as nobody,
+        /// for whom the copy's httpd.conf is read-only (to root, the tests' user, every file is
+        /// writable).
+        /// </summary>
+        void Launch(string args, bool asNobody = false)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"BriveRel Suite Web Console.exe\" " + args)
+            string setpriv = asNobody ? "--reuid=nobody --regid=nogroup --clear-groups " : "";
+            ProcessStartInfo info = new ProcessStartInfo("setpriv", setpriv + "mono \"BriveRel Suite Web Console.exe\" " + args)
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,
@@ -233,6 +265,26 @@ namespace LASWebServer.Tests
         {
             Xdo("windowfocus " + WaitWindow(Box) + " key " + keys);
             Assert.IsTrue(Until(() => Find(Box) == ""));
+        }
+
+        /// <summary>
+        /// Answers with Return the message box without a caption that shows an exception's message.
+        /// </summary>
+        void AnswerUntitled()
+        {
+            string box = "";
+            Assert.IsTrue(Until(() => (box = Untitled()) != ""));
+            Xdo("windowfocus " + box + " key Return");
+            Assert.IsTrue(Until(() => Untitled() == ""));
+        }
+
+        /// <summary>
+        /// The newest top-level window without a name, or "" when only the root window has none.
+        /// </summary>
+        static string Untitled()
+        {
+            string[] found = Xdo("search --onlyvisible --maxdepth 1 --name \"^$\"").Split('\n');
+            return found.Length > 1 ? found[found.Length - 1] : "";
         }
 
         string WaitWindow(string name)

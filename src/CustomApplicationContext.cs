@@ -204,8 +204,9 @@ namespace LASWebServer
                 string consoleUrl = "http://localhost:" + port;
                 Process.Start(consoleUrl);
             }
-            catch (Exception)
+            catch (Exception e2)
             {
+                MessageBox.Show(e2.Message);
             }
         }
 
@@ -221,9 +222,9 @@ namespace LASWebServer
         }
 
         /// <summary>
-        /// bShowMsg drives both dialogs; it is cleared once "does not exist" is shown, so no
-        /// success message follows it. All exceptions, including a 60 second wait timeout, are
-        /// swallowed without a message.
+        /// bShowMsg drives all dialogs; it is cleared once "does not exist" is shown, so no
+        /// success message follows it. An exception, including a 60 second wait timeout, shows its
+        /// message only with bShowMsg.
         /// </summary>
         public static void StartService(bool bShowMsg = false)
         {
@@ -235,6 +236,7 @@ namespace LASWebServer
                 {
                     if (s.Status.Equals(ServiceControllerStatus.Stopped) || s.Status.Equals(ServiceControllerStatus.StopPending))
                     {
+                        s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                         s.Start();
                         s.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
@@ -254,8 +256,12 @@ namespace LASWebServer
                     MessageBox.Show("Sysazo web server has been started successfully.", "BriveRel Suite");
                 }
             }
-            catch (Exception)
+            catch (Exception e2)
             {
+                if (bShowMsg)
+                {
+                    MessageBox.Show(e2.Message);
+                }
             }
         }
 
@@ -284,7 +290,7 @@ namespace LASWebServer
 
         /// <summary>
         /// Unlike StartService, the success message is shown even when the service is not
-        /// installed.
+        /// installed; as there, an exception shows its message only with bShowMsg.
         /// </summary>
         public static void StopService(bool bShowMsg = false)
         {
@@ -309,8 +315,12 @@ namespace LASWebServer
                     MessageBox.Show("Sysazo web server has been stopped successfully.", "BriveRel Suite");
                 }
             }
-            catch (Exception)
+            catch (Exception e2)
             {
+                if (bShowMsg)
+                {
+                    MessageBox.Show(e2.Message);
+                }
             }
         }
 

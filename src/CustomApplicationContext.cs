@@ -47,10 +47,10 @@ namespace LASWebServer
             {
                 ContextMenuStrip = new ContextMenuStrip(),
                 Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location),
-                Text = ("BriveRel Suite Web Console"),
+                Text = "BriveRel Suite Web Console",
                 Visible = true,
                 BalloonTipIcon = ToolTipIcon.Info,
-                BalloonTipText = ("BriveRel Suite Web Console"),
+                BalloonTipText = "BriveRel Suite Web Console",
                 BalloonTipTitle = ""
             };
 

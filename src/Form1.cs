@@ -113,7 +113,7 @@ namespace LASWebServer
                 cnfPath = cnfPath.Replace("BriveRel Suite Web Console.Exe", "httpd.conf");
                 cnfPath = cnfPath.Replace("BriveRel Suite Web Console.exe", "httpd.conf");
 
-                string currPort = "";
+                string currListenLine = "";
 
                 if (File.Exists(cnfPath))
                 {
@@ -122,23 +122,23 @@ namespace LASWebServer
                     {
                         if (line.StartsWith("Listen "))
                         {
-                            currPort = line;
+                            currListenLine = line;
                             break;
                         }
                     }
 
-                    string newPort = "Listen " + textBox1.Text;
+                    string newListenLine = "Listen " + textBox1.Text;
 
                     string text = File.ReadAllText(cnfPath);
                     // Every occurrence of the old Listen line in the file is replaced, not just
                     // the first one; a file without one gets the new line at its top.
-                    if (currPort == "")
+                    if (currListenLine == "")
                     {
-                        text = newPort + Environment.NewLine + text;
+                        text = newListenLine + Environment.NewLine + text;
                     }
                     else
                     {
-                        text = text.Replace(currPort, newPort);
+                        text = text.Replace(currListenLine, newListenLine);
                     }
                     File.WriteAllText(cnfPath, text);
                 }
